@@ -21,12 +21,6 @@ namespace ContactNotes
 		public bool Replace { get; }
 	}
 
-	public enum NotesFileNameMode
-	{
-		Static,
-		Timestamped
-	}
-
 	public enum NotesStatus
 	{
 		None,

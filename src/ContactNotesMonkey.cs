@@ -514,6 +514,32 @@ namespace ContactNotes
         }
 
         /// <summary>
+        /// Builds the notes panel in the contacts dialog, split off its sessions column, and shows the notes'
+        /// state with the note of the contact that's selected.
+        /// </summary>
+        internal static void SetupNotesUi(ContactsDialog dialog)
+        {
+            var sessionsUi = Traverse.Create(dialog).Field<UIBuilder>("sessionsUi").Value;
+            LogLayout(sessionsUi.Root);
+
+            _notesSpace = SplitOffNotesSpace(sessionsUi);
+            _sessionsSpace = sessionsUi.Root.Parent?.Parent?.GetComponentOrAttach<RectTransform>();
+
+            var ui = new UIBuilder(_notesSpace.Slot);
+            ui.VerticalLayout(PanelSpacing);
+            _hintSlot = ui.Text(ContactNotesConfig.DefaultHintText).Slot;
+            _statusText = ui.Text(string.Empty);
+            _notesSlot = ui.Next("Notes");
+            ui.NestInto(_notesSlot);
+            _notesField = ui.TextField();
+
+            _uiReady = true;
+            ApplyShare();
+            _focusedContactId = dialog.SelectedContact?.ContactUserId;
+            ApplyNotesToUi();
+        }
+
+        /// <summary>
         /// Adds a slot for the notes next to the sessions column, so the notes can get a share of the
         /// space. For anything that doesn't look like what this expects, the notes just share the
         /// sessions column's area instead.
@@ -614,7 +640,9 @@ namespace ContactNotes
 
             try
             {
-                world.RunSynchronously(() => text = field.TargetString);
+                var read = new TaskCompletionSource<string>();
+                world.RunSynchronously(() => read.SetResult(field.TargetString));
+                text = read.Task.Result;
             }
             catch (Exception ex)
             {

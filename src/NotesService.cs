@@ -168,7 +168,7 @@ namespace ContactNotes
 				_logger.Error(() => $"Failed to read the notes from {location} under {naming} naming; {_storedFileNames.Count} file(s) were known:\n{ex}");
 				if (!_loadFailureReported) {
 					_loadFailureReported = true;
-					ContactNotesNotifier.Show($"Couldn't load the notes: {ex.Message}");
+					ContactNotesNotifier.Show($"Couldn't load the notes: {ex.Message}", false);
 				}
 				Changed?.Invoke();
 				return false;
@@ -287,7 +287,7 @@ namespace ContactNotes
 				_logger.Error(() => $"Failed to write {PendingCount} queued save(s):\n{ex}");
 				if (!_saveFailureReported) {
 					_saveFailureReported = true;
-					ContactNotesNotifier.Show($"Couldn't save the notes: {ex.Message} They're kept and will be retried.");
+					ContactNotesNotifier.Show($"Couldn't save the notes: {ex.Message} They're kept and will be retried.", false);
 				}
 				return false;
 			}
@@ -565,6 +565,8 @@ namespace ContactNotes
 			}
 			if (!await LoadAsync(folder, naming, location, cancellationToken).ConfigureAwait(false))
 				return false;
+			Document = new NotesDocument { Notes = notes };
+			Save(notes, force: true);
 			if (!await FlushAsync(cancellationToken).ConfigureAwait(false))
 				return false;
 			return await RelocateAsync(folder, naming, location, cancellationToken).ConfigureAwait(false);

@@ -86,7 +86,7 @@ namespace ContactNotes
             {
                 var mode = TimestampedFiles.GetValue()
                     ? NotesFileNameMode.Timestamped
-                    : NotesFileNameMode.Single;
+                    : NotesFileNameMode.Static;
                 var file = FileName.GetValue();
                 return new NotesNaming(mode, file is { Length: > 0 } ? file : DefaultFileName);
             }
