@@ -52,7 +52,7 @@ while (Console.ReadLine() is { } line && line.Trim() != "quit")
             else if (command == "reset")
                 OnWorld(key.Reset);
             else
-                OnWorld(() => Console.WriteLine(key.SetValue(Convert.ChangeType(value, key.ValueType, CultureInfo.InvariantCulture), "Settings")
+                OnWorld(() => Console.WriteLine(key.SetValue(Parse(value, key.ValueType), "Settings")
                     ? $"{key.Id} is {key.GetValue()}." : $"{key.Id} refuses \"{value}\"."));
             break;
         case "save":
@@ -68,7 +68,7 @@ while (Console.ReadLine() is { } line && line.Trim() != "quit")
             });
             break;
         case "wait":
-            Thread.Sleep(int.Parse(rest));
+            Thread.Sleep(int.TryParse(rest, out var milliseconds) ? milliseconds : 0);
             break;
         default:
             Console.WriteLine("Commands: open, select [contact id], type <text>, show, set <Key> <value>, reset <Key>, save, settings <path>, wait <ms>, quit");
@@ -113,6 +113,18 @@ void Settle()
         ThreadPool.GetMaxThreads(out var max, out _);
         var idle = ThreadPool.PendingWorkItemCount == 0 && available == max && completed == ThreadPool.CompletedWorkItemCount;
         quiet = idle ? quiet + 1 : 0;
+    }
+}
+
+static object? Parse(string text, Type type)
+{
+    try
+    {
+        return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
+    }
+    catch (FormatException)
+    {
+        return null;
     }
 }
 

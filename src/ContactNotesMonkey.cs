@@ -171,13 +171,13 @@ namespace ContactNotes
 
             Task.Run(async () =>
             {
+                StoreFocusedContactNotes();
                 // Make sure what's already queued is finished before writing the current state over it.
                 await Notes.FlushAsync().ConfigureAwait(false);
 
                 var succeeded = Notes.Status == NotesStatus.Ready;
                 if (succeeded)
                 {
-                    StoreFocusedContactNotes();
                     Notes.Save(Notes.Document.Notes, force: true);
                     succeeded = await Notes.FlushAsync().ConfigureAwait(false);
                 }
@@ -266,6 +266,7 @@ namespace ContactNotes
 
         private static async Task AdoptNamingAsync()
         {
+            StoreFocusedContactNotes();
             if (!await Notes.AdoptNamingAsync(ConfigSection.Naming).ConfigureAwait(false))
             {
                 Logger.Error(() => $"Couldn't switch how the notes are named: {Notes.LastError}");
