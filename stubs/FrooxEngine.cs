@@ -126,8 +126,6 @@ namespace FrooxEngine
 
         public bool ActiveSelf { get; set; } = true;
 
-        public bool IsActive => ActiveSelf && (Parent?.IsActive ?? true);
-
         public IReadOnlyList<Slot> Children => _children;
 
         public IReadOnlyList<Component> Components => _components;
