@@ -523,8 +523,8 @@ namespace ContactNotes
             var sessionsUi = Traverse.Create(dialog).Field<UIBuilder>("sessionsUi").Value;
             LogLayout(sessionsUi.Root);
 
+            _sessionsSpace = null;
             _notesSpace = SplitOffNotesSpace(sessionsUi);
-            _sessionsSpace = sessionsUi.Root.Parent?.Parent?.GetComponentOrAttach<RectTransform>();
 
             var ui = new UIBuilder(_notesSpace.Slot);
             ui.VerticalLayout(PanelSpacing);
@@ -563,7 +563,7 @@ namespace ContactNotes
 
             var notesSlot = dialogContent.AddSlot("Notes");
             var notesSpace = notesSlot.GetComponentOrAttach<RectTransform>();
-            sessionsSlot.GetComponentOrAttach<RectTransform>();
+            _sessionsSpace = sessionsSlot.GetComponentOrAttach<RectTransform>();
             return notesSpace;
         }
 
