@@ -19,7 +19,7 @@ public class NotesServiceTests
         return service;
     }
 
-    static async Task SaveAsync(NotesService service, string note)
+    internal static async Task SaveAsync(NotesService service, string note)
     {
         service.Save(new() { ["U-alice"] = note });
         Assert.True(await service.FlushAsync());

@@ -42,11 +42,8 @@ public class StorageTests(WebDavServer server) : IClassFixture<WebDavServer>
         var service = new NotesService { PruneOlderDocuments = true };
         Assert.True(await service.LoadAsync(Providers().Create(location), naming));
 
-        service.Save(new() { ["U-alice"] = "first" });
-        Assert.True(await service.FlushAsync());
-        await Task.Delay(5);
-        service.Save(new() { ["U-alice"] = "second" });
-        Assert.True(await service.FlushAsync());
+        await NotesServiceTests.SaveAsync(service, "first");
+        await NotesServiceTests.SaveAsync(service, "second");
 
         var folder = Providers().Create(location);
         Assert.Equal(StorageEntryKind.File, Assert.Single(await folder.ListAsync()).Kind);

@@ -33,7 +33,9 @@ namespace UriStorage.ResoniteCloud
 
 			async Task<List<Record>> RecordsAsync() => Check(await Cloud.Records.GetRecords(ownerId, path).ConfigureAwait(false));
 
-			async Task<Record> FindAsync(string name) => (await RecordsAsync().ConfigureAwait(false)).FirstOrDefault(record => record.Name == name)
+			async Task<Record?> RecordAsync(string name) => (await RecordsAsync().ConfigureAwait(false)).FirstOrDefault(record => record.Name == name);
+
+			async Task<Record> FindAsync(string name) => await RecordAsync(name).ConfigureAwait(false)
 				?? throw new InvalidOperationException($"There's no record \"{name}\" in {ownerId}:{path}.");
 
 			public override async Task<IReadOnlyList<IStorageEntry>> ListAsync(CancellationToken cancellationToken = default) =>
@@ -49,7 +51,7 @@ namespace UriStorage.ResoniteCloud
 
 			protected override async Task WriteAsync(string name, string text, CancellationToken cancellationToken)
 			{
-				var existing = (await RecordsAsync().ConfigureAwait(false)).FirstOrDefault(record => record.Name == name);
+				var existing = await RecordAsync(name).ConfigureAwait(false);
 				var asset = Check(await Cloud.Assets.StoreAsset(Encoding.UTF8.GetBytes(text)).ConfigureAwait(false));
 				Check(await Cloud.Records.UpsertRecord(new Record
 				{
