@@ -253,6 +253,10 @@ namespace ContactNotes
 
         private static void OnNamingChanged(object sender, IConfigKeyChangedEventArgs args)
         {
+            // The mod's own revert of a refused switch isn't a switch.
+            if (args.Label == "Revert")
+                return;
+
             Logger.Trace(() => $"Naming changed; switching to {ConfigSection.Naming}, " +
                 $"with {Notes.Document.Notes.Count} note(s) in memory.");
             _ = AdoptNamingAsync();

@@ -260,8 +260,8 @@ namespace ContactNotes
 				if (recovered) {
 					Status = NotesStatus.Ready;
 					_saveFailureReported = false;
+					LastError = null;
 				}
-				LastError = null;
 				if (recovered)
 					_logger.Info(() => "Queued saves have been written; the save error is cleared.");
 

@@ -32,10 +32,11 @@ public class JobTests
         var player = new Player();
         player.Write("ContactNotes/Contacts.json", "{ not json");
 
-        var output = player.Play("open; show; select U-alice; type lost; select");
+        var output = player.Play("open; show; select U-alice; type lost; select; settings MonkeyLoader/ContactNotes/ContactNotes.SaveNow; show");
 
-        Assert.Contains("text: Failed to load the notes:", output);
         Assert.Contains("[toast, red] Contact Notes: Couldn't load the notes: The notes document isn't valid JSON", output);
+        Assert.Contains("[toast, red] Contact Notes: Couldn't save the notes: The notes document isn't valid JSON", output);
+        Assert.Contains("text: Failed to load the notes:\\nThe notes document isn't valid JSON", output[output.LastIndexOf("> show")..]);
         Assert.Equal("{ not json", File.ReadAllText(player.PathOf("ContactNotes/Contacts.json")));
         Assert.Equal(["Contacts.json"], player.Files());
     }
@@ -86,6 +87,7 @@ public class JobTests
         var output = player.Play("set TimestampedFiles true; settings MonkeyLoader/ContactNotes");
 
         Assert.Contains("[toast, red] Contact Notes: Couldn't switch how the notes are named: The folder already has notes under Contacts_*.json", output);
+        Assert.Single(Regex.Matches(output, "Couldn't switch"));
         Assert.Contains("  TimestampedFiles: False", output);
     }
 
