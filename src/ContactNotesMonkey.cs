@@ -57,6 +57,7 @@ namespace ContactNotes
         private static System.Net.Http.HttpClient? _webDavClient;
         private static Uri? _appliedSaveFolder;
         private static bool appliedTimestamped;
+        private static string appliedFileName = ContactNotesConfig.DefaultFileName;
 
         internal static NotesService Notes { get; } = new();
 
@@ -65,6 +66,7 @@ namespace ContactNotes
             var saveFolder = ConfigSection.EffectiveSaveFolder;
             _appliedSaveFolder = saveFolder;
             appliedTimestamped = ConfigSection.TimestampedFiles.GetValue();
+            appliedFileName = ConfigSection.FileName.GetValue();
             Logger.Info(() => $"Using save folder \"{saveFolder}\" with {ConfigSection.Naming} naming.");
             return true;
         }
@@ -280,6 +282,7 @@ namespace ContactNotes
             }
 
             appliedTimestamped = ConfigSection.TimestampedFiles.GetValue();
+            appliedFileName = ConfigSection.FileName.GetValue();
 
             Logger.Trace(() => $"Now using {(appliedTimestamped ? "timestamped" : "static")} naming, " +
                 $"with {Notes.Document.Notes.Count} note(s) in memory; the next save writes them.");
@@ -289,8 +292,8 @@ namespace ContactNotes
         }
 
         /// <summary>
-        /// Puts the timestamped files setting back to the naming that's actually applied, for when that
-        /// has to be undone because applying the change failed.
+        /// Puts the timestamped files and file name settings back to the naming that's actually applied, for
+        /// when that has to be undone because applying the change failed.
         /// </summary>
         private static void RestoreNamingToggles()
         {
@@ -299,6 +302,8 @@ namespace ContactNotes
 
             if (hasTimestamped != wantedTimestamped)
                 ConfigSection.TimestampedFiles.SetValue(wantedTimestamped, "Revert");
+            if (ConfigSection.FileName.GetValue() != appliedFileName)
+                ConfigSection.FileName.SetValue(appliedFileName, "Revert");
         }
 
         /// <summary>
@@ -626,6 +631,8 @@ namespace ContactNotes
             // The save can happen on a background thread, so the field is read on its world's thread.
             var noteText = ReadNotesField();
             Notes.Document.Notes[_focusedContactId] = noteText ?? string.Empty;
+            // An emptied field is no note, so it's neither carried nor counted as one.
+            PruneEmptyNotes();
         }
 
         /// <summary>

@@ -227,6 +227,7 @@ namespace ContactNotes
 				return true;
 
 			await _flushGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+			var status = Status;
 			try {
 				while (true) {
 					PendingSave? save;
@@ -293,7 +294,9 @@ namespace ContactNotes
 			}
 			finally {
 				_flushGate.Release();
-				Changed?.Invoke();
+				// Only a changed status is news: the notes are as they were, and a note being typed stays as it is.
+				if (Status != status)
+					Changed?.Invoke();
 			}
 		}
 
@@ -401,7 +404,7 @@ namespace ContactNotes
 			return names2
 				.Where(name => naming.Select(new[] { name }).Count > 0
 					|| naming.Select(new[] { name + extension }).Count > 0
-					|| (name.Length >= extension.Length && naming.Select(new[] { name[..^extension.Length] }).Count > 0))
+					|| (name.EndsWith(extension, StringComparison.OrdinalIgnoreCase) && naming.Select(new[] { name[..^extension.Length] }).Count > 0))
 				.Order(StringComparer.Ordinal)
 				.ToArray();
 		}
@@ -472,7 +475,8 @@ namespace ContactNotes
 		/// </remarks>
 		public async Task<bool> AdoptNamingAsync(NotesNaming naming, CancellationToken cancellationToken = default)
 		{
-			if (_folder is null) {
+			// Notes that couldn't be loaded stay unloaded: the naming is what the next load reads under.
+			if (_folder is null || Status == NotesStatus.LoadFailed) {
 				_naming = naming;
 				return true;
 			}

@@ -87,3 +87,47 @@ public sealed class WebDavServer : IDisposable
         _process.WaitForExit();
     }
 }
+
+/// <summary>Passes connections on to a port on this machine, holding each piece of a request back a while, as a slow server answers.</summary>
+public sealed class SlowProxy : IDisposable
+{
+    readonly TcpListener _listener = new(System.Net.IPAddress.Loopback, 0);
+
+    public SlowProxy(int port, int delay)
+    {
+        _listener.Start();
+        Port = ((System.Net.IPEndPoint)_listener.LocalEndpoint).Port;
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                var client = await _listener.AcceptTcpClientAsync();
+                var server = new TcpClient("127.0.0.1", port);
+                _ = Pipe(client, server, delay);
+                _ = Pipe(server, client, 0);
+            }
+        });
+    }
+
+    public int Port { get; }
+
+    static async Task Pipe(TcpClient from, TcpClient to, int delay)
+    {
+        var buffer = new byte[1 << 16];
+        try
+        {
+            for (int read; (read = await from.GetStream().ReadAsync(buffer)) > 0;)
+            {
+                await Task.Delay(delay);
+                await to.GetStream().WriteAsync(buffer.AsMemory(0, read));
+            }
+        }
+        catch (Exception)
+        {
+        }
+        from.Dispose();
+        to.Dispose();
+    }
+
+    public void Dispose() => _listener.Stop();
+}

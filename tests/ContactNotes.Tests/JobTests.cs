@@ -32,7 +32,7 @@ public class JobTests
         var player = new Player();
         player.Write("ContactNotes/Contacts.json", "{ not json");
 
-        var output = player.Play("open; show; select U-alice; type lost; select; settings MonkeyLoader/ContactNotes/ContactNotes.SaveNow; show");
+        var output = player.Play("set TimestampedFiles true; open; show; select U-alice; type lost; select; settings MonkeyLoader/ContactNotes/ContactNotes.SaveNow; show");
 
         Assert.Contains("[toast, red] Contact Notes: Couldn't load the notes: The notes document isn't valid JSON", output);
         Assert.Contains("[toast, red] Contact Notes: Couldn't save the notes: The notes document isn't valid JSON", output);
@@ -83,12 +83,13 @@ public class JobTests
         var player = new Player();
         player.Write("ContactNotes/Contacts.json", "{\"Version\":1,\"Notes\":{\"U-alice\":\"static\"}}");
         player.Write("ContactNotes/Contacts_2026-01-01T00-00-00.000.json", "{\"Version\":1,\"Notes\":{\"U-bob\":\"stamped\"}}");
+        player.Write("ContactNotes/Other.json", "{\"Version\":1,\"Notes\":{\"U-carol\":\"other\"}}");
 
-        var output = player.Play("set TimestampedFiles true; settings MonkeyLoader/ContactNotes");
+        var output = player.Play("set TimestampedFiles true; set FileName Other.json; settings MonkeyLoader/ContactNotes");
 
         Assert.Contains("[toast, red] Contact Notes: Couldn't switch how the notes are named: The folder already has notes under Contacts_*.json", output);
-        Assert.Single(Regex.Matches(output, "Couldn't switch"));
-        Assert.Contains("  TimestampedFiles: False", output);
+        Assert.Equal(2, Regex.Matches(output, "Couldn't switch").Count);
+        Assert.Contains("  FileName: Contacts.json\n  TimestampedFiles: False", output);
     }
 
     [Fact]
@@ -124,7 +125,7 @@ public class JobTests
         var player = new Player();
         player.Write("elsewhere/Contacts.json", "{\"Version\":1,\"Notes\":{\"U-alice\":\"there\"}}");
 
-        var output = player.Play("set SaveFolder elsewhere; save; open; select U-alice; show; reset SaveFolder");
+        var output = player.Play("open; select U-bob; set SaveFolder elsewhere; save; select U-alice; show; reset SaveFolder");
 
         Assert.Contains("notes field: there", output);
         Assert.Equal(new() { ["U-alice"] = "there" }, NotesIn(player, "ContactNotes/Contacts.json"));
@@ -145,6 +146,21 @@ public class JobTests
         Assert.Matches("text: Failed to load the notes:.*401", output);
         Assert.Contains("notes field: on the server", output);
         Assert.Contains("edited", File.ReadAllText(Path.Combine(server.Root, "notes", "Contacts.json")));
+    }
+
+    [Fact]
+    public void A_note_typed_while_the_last_one_is_still_being_saved_to_a_slow_server_stays_in_the_field()
+    {
+        using var server = new WebDavServer();
+        Directory.CreateDirectory(Path.Combine(server.Root, "notes"));
+        using var slow = new SlowProxy(server.Port, 500);
+        var player = new Player();
+        player.Write(Config, Settings($"\"SaveFolder\": \"http://127.0.0.1:{slow.Port}/notes\", \"WebDavUsername\": \"u\", \"WebDavPassword\": \"p\""));
+
+        var output = player.Play("wait 3000; open; select U-alice; type first; select U-bob; type second; wait 2000; show");
+
+        Assert.EndsWith("notes field: second", output);
+        Assert.Contains("first", File.ReadAllText(Path.Combine(server.Root, "notes", "Contacts.json")));
     }
 
     [Fact]

@@ -63,17 +63,20 @@ public class NotesServiceTests
     }
 
     [Fact]
-    public async Task Older_documents_are_deleted_only_while_pruning_is_on()
+    public async Task Older_documents_are_deleted_only_while_pruning_is_on_and_other_files_are_kept()
     {
         var folder = NewFolder();
+        var other = Path.Combine(folder, "Contacts_2026-01-01T00-00-00.000.txt");
+        File.WriteAllText(other, "not a notes document");
         var service = await LoadAsync(folder, Timestamped);
         await SaveAsync(service, "one");
         await SaveAsync(service, "two");
-        Assert.Equal(2, Directory.GetFiles(folder).Length);
+        Assert.Equal(2, Directory.GetFiles(folder, "*.json").Length);
 
         service.PruneOlderDocuments = true;
         await SaveAsync(service, "three");
-        Assert.Equal("three", NotesDocument.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(folder)))).Notes["U-alice"]);
+        Assert.Equal("three", NotesDocument.Parse(File.ReadAllText(Assert.Single(Directory.GetFiles(folder, "*.json")))).Notes["U-alice"]);
+        Assert.True(File.Exists(other));
     }
 
     [Fact]
