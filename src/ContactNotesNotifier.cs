@@ -7,7 +7,7 @@ namespace ContactNotes
 	internal static class ContactNotesNotifier
 	{
 		// The titled overload of `NotificationPanel.AddNotification` is private, so reach it via reflection.
-		// AICODE-NOTE: If FrooxEngine drops this private overload, the title falls back to null and
+		// If FrooxEngine drops this private overload, the title falls back to null and
 		// the toast shows untitled.
 		private static readonly MethodInfo? _addNotification = typeof(NotificationPanel).GetMethod(
 			"AddNotification",

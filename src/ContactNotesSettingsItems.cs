@@ -4,7 +4,7 @@ using MonkeyLoader.Resonite.DataFeeds.Settings;
 
 namespace ContactNotes
 {
-	// AICODE-NOTE: Companion to `ContactNotesMonkey`: appends the notes actions to this mod's
+	// Companion to `ContactNotesMonkey`: appends the notes actions to this mod's
 	// `MonkeyLoader` settings folder (depth 2, or depth 3 "ConfigSections"). Clicking one of them
 	// runs the action and moves back up one level.
 
@@ -56,7 +56,7 @@ namespace ContactNotes
 		private static IEnumerable<DataFeedItem> EnumerateActions(
 			IReadOnlyList<string> path, IReadOnlyList<string> groupKeys)
 		{
-			// AICODE-NOTE: Action rows are categories, NOT buttons — MonkeyLoader's
+			// Action rows are categories, NOT buttons — MonkeyLoader's
 			// DataFeedManager handles only `DataFeedCategory` clicks; a `DataFeedAction` row's
 			// `Interacted` event has no handler, so it would be a dead control.
 			yield return CreateCategory(SaveNowId, "Save notes manually", path, groupKeys);

@@ -15,7 +15,7 @@ namespace ContactNotes
 	/// <c>{ "Version": 1, "Notes": { "&lt;contact user id&gt;": "&lt;note&gt;", ... } }</c> —
 	/// keyed by contact user ID, so renaming a contact never misaligns notes and a note survives
 	/// its contact being removed and re-added.</para>
-	/// <para>AICODE-NOTE: Legacy notes saved by ResoniteModLoader's <c>ContactNotes</c> are recognized
+	/// <para>Legacy notes saved by ResoniteModLoader's <c>ContactNotes</c> are recognized
 	/// without a <c>Version</c> member (see <see cref="Parse(string)"/>), and non-notes documents
 	/// (e. g. 3.0.0's <c>{ "Sections": ... }</c>) are safely rejected by the hard-error contract.</para>
 	/// </remarks>
@@ -38,7 +38,7 @@ namespace ContactNotes
 		/// format or a legacy versionless ResoniteModLoader notes dictionary.
 		/// </summary>
 		/// <remarks>
-		/// <para>AICODE-NOTE: See <see cref="NotesDocument"/>.</para>
+		/// <para>See <see cref="NotesDocument"/>.</para>
 		/// </remarks>
 		/// <exception cref="NotesDocumentException"/>
 		public static NotesDocument Parse(string json) => Parse(json, out _);
@@ -96,7 +96,7 @@ namespace ContactNotes
 
 		public string Serialize() => JsonSerializer.Serialize(this, SerializerOptions);
 
-		// AICODE-NOTE: "Not a notes document" is (by design) not knowable for sure — a legacy versionless
+		// "Not a notes document" is (by design) not knowable for sure — a legacy versionless
 		// notes dictionary can look exactly like most non-notes JSON (e. g. {} or {"?": "?"}) — and a
 		// legacy dictionary doesn't need importing anyway.
 		private static bool HasVersion(JsonElement root)
@@ -111,7 +111,7 @@ namespace ContactNotes
 		}
 
 		/// <remarks>
-		/// <para>AICODE-NOTE: See <see cref="NotesDocument"/>.</para>
+		/// <para>See <see cref="NotesDocument"/>.</para>
 		/// </remarks>
 		/// <exception cref="NotesDocumentException"/>
 		private static NotesDocument ImportLegacy(JsonElement root, out NotesLoadSummary summary)
