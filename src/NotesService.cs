@@ -19,7 +19,7 @@ namespace ContactNotes
 	/// <para>
 	/// This is the part of the mod where data can be lost, so everything about it is defensive.
 	/// <see cref="Document"/> is empty and <see cref="Status"/> stays <see cref="NotesStatus.LoadFailed"/>
-	/// until <see cref="LoadAsync"/> has read the folder successfully, and the <see cref="ContactNotesSource"/>
+	/// until <see cref="LoadAsync"/> has read the folder successfully, and the <see cref="ContactNotesMonkey"/>
 	/// refuses to write while it isn't <see cref="NotesStatus.Ready"/> - a folder that produced nonsense
 	/// must not be able to delete the user's notes.
 	/// </para>
