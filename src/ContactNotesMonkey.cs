@@ -413,7 +413,7 @@ namespace ContactNotes
 
         private static void RestoreSaveFolder()
         {
-            var appliedFolder = _appliedSaveFolder?.ToString() ?? "./ContactNotes";
+            var appliedFolder = _appliedSaveFolder?.ToString() ?? ContactNotesConfig.DefaultSaveFolder;
             var configuredFolder = ConfigSection.SaveFolder.GetValue();
             if (string.Equals(configuredFolder, appliedFolder, StringComparison.Ordinal))
                 return;

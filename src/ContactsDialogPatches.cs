@@ -14,7 +14,7 @@ namespace ContactNotes
 		[HarmonyPatch("OnAttach")]
 		static void OnAttachPostfix(ContactsDialog __instance)
 		{
-			__instance.World.RunInUpdates(1, () => ContactNotesMonkey.SetupNotesUi(__instance));
+			__instance.World.RunInUpdates(ContactNotesMonkey.DialogSetupDelay, () => ContactNotesMonkey.SetupNotesUi(__instance));
 		}
 
 		[HarmonyPostfix]

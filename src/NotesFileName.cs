@@ -31,7 +31,7 @@ namespace ContactNotes
 		/// <summary>
 		/// The default naming: the single fixed file <c>Contacts.json</c>.
 		/// </summary>
-		public static NotesNaming Default { get; } = new(NotesFileNameMode.Static, "Contacts.json");
+		public static NotesNaming Default { get; } = new(NotesFileNameMode.Static, ContactNotesConfig.DefaultFileName);
 
 		/// <summary>
 		/// Create this mode's file name for <paramref name="timestamp"/> (local time): the static name,
