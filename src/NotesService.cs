@@ -116,7 +116,6 @@ namespace ContactNotes
 				// back to the time the folder reports them changed, so the newest is the one that sorts last.
 				var documents = await ListDocumentsAsync(folder, naming, cancellationToken).ConfigureAwait(false);
 				string? fileDescription;
-				NotesLoadSummary summary = default;
 				if (documents.Count == 0) {
 					_logger.Trace(() => $"No documents under {naming} naming in {location}.");
 					var other = await LoadUnderOtherNamingAsync(folder, naming, cancellationToken).ConfigureAwait(false);
@@ -144,7 +143,7 @@ namespace ContactNotes
 
 					var entry = documents[^1];
 					var content = await folder.OpenFile(entry).ReadAsync(cancellationToken).ConfigureAwait(false);
-					Document = NotesDocument.Parse(content, out summary);
+					Document = NotesDocument.Parse(content, out var summary);
 					fileDescription = $"\"{entry.Name}\" ({content.Length} chars; {summary}), the newest of {documents.Count} document(s) under {naming} naming";
 					_logger.Trace(() => $"Read {fileDescription}.");
 				}
@@ -257,14 +256,12 @@ namespace ContactNotes
 						$"{(save.Replace ? "an update" : "a new document")}; {left} save(s) left.");
 				}
 
-				var recovered = Status == NotesStatus.SaveFailed;
-				if (recovered) {
+				if (Status == NotesStatus.SaveFailed) {
 					Status = NotesStatus.Ready;
 					_saveFailureReported = false;
 					LastError = null;
-				}
-				if (recovered)
 					_logger.Info(() => "Queued saves have been written; the save error is cleared.");
+				}
 
 				// Older documents are only deleted once nothing is queued, and never unless
 				// PruneOlderDocuments is on: deleting an older document takes the previous day's notes
@@ -309,7 +306,6 @@ namespace ContactNotes
 		/// </remarks>
 		static async Task<NotesDocument?> LoadUnderOtherNamingAsync(IStoredFolder folder, NotesNaming naming, CancellationToken cancellationToken)
 		{
-			NotesLoadSummary summary;
 			var other = naming.Mode == NotesFileNameMode.Timestamped
 				? new NotesNaming(NotesFileNameMode.Static, naming.StaticFileName)
 				: new NotesNaming(NotesFileNameMode.Timestamped, naming.StaticFileName);
@@ -321,7 +317,7 @@ namespace ContactNotes
 
 			var entry = documents[^1];
 			var content = await folder.OpenFile(entry).ReadAsync(cancellationToken).ConfigureAwait(false);
-			var document = NotesDocument.Parse(content, out summary);
+			var document = NotesDocument.Parse(content, out var summary);
 			_logger.Trace(() => $"Read {entry.Name} ({content.Length} chars, {summary}) under {other} naming.");
 			return document;
 		}
@@ -395,13 +391,12 @@ namespace ContactNotes
 		/// </summary>
 		static IReadOnlyList<string> SelectLikeDocuments(NotesNaming naming, IEnumerable<string> names)
 		{
-			var names2 = names.ToArray();
 			if (naming.Mode != NotesFileNameMode.Timestamped)
-				return naming.Select(names2);
+				return naming.Select(names);
 
 			var sample = naming.Create(DateTime.UnixEpoch);
 			var extension = Path.GetExtension(sample);
-			return names2
+			return names
 				.Where(name => naming.Select(new[] { name }).Count > 0
 					|| naming.Select(new[] { name + extension }).Count > 0
 					|| (name.EndsWith(extension, StringComparison.OrdinalIgnoreCase) && naming.Select(new[] { name[..^extension.Length] }).Count > 0))
@@ -410,7 +405,7 @@ namespace ContactNotes
 		}
 
 		/// <summary>
-		/// The half of a name the samples are sorted by: the part before the extension of a timestamped name.
+		/// What a document's name is sorted by: the part before the extension of a timestamped name.
 		/// </summary>
 		static string NameOrder(string name)
 		{
