@@ -56,8 +56,8 @@ namespace ContactNotes
         private static bool _uiReady;
         private static System.Net.Http.HttpClient? _webDavClient;
         private static Uri? _appliedSaveFolder;
-        private static bool appliedTimestamped;
-        private static string appliedFileName = ContactNotesConfig.DefaultFileName;
+        private static bool _appliedTimestamped;
+        private static string _appliedFileName = ContactNotesConfig.DefaultFileName;
 
         internal static NotesService Notes { get; } = new();
 
@@ -65,8 +65,8 @@ namespace ContactNotes
         {
             var saveFolder = ConfigSection.EffectiveSaveFolder;
             _appliedSaveFolder = saveFolder;
-            appliedTimestamped = ConfigSection.TimestampedFiles.GetValue();
-            appliedFileName = ConfigSection.FileName.GetValue();
+            _appliedTimestamped = ConfigSection.TimestampedFiles.GetValue();
+            _appliedFileName = ConfigSection.FileName.GetValue();
             Logger.Info(() => $"Using save folder \"{saveFolder}\" with {ConfigSection.Naming} naming.");
             return true;
         }
@@ -237,7 +237,7 @@ namespace ContactNotes
             {
                 _focusedContactId = null;
                 _notesField.TargetString = string.Empty;
-                ToggledNoContact(true);
+                ToggleNoContact(true);
                 if (_statusText is not null)
                     _statusText.Content.Value = DescribeStatus();
                 return;
@@ -281,10 +281,10 @@ namespace ContactNotes
                 return;
             }
 
-            appliedTimestamped = ConfigSection.TimestampedFiles.GetValue();
-            appliedFileName = ConfigSection.FileName.GetValue();
+            _appliedTimestamped = ConfigSection.TimestampedFiles.GetValue();
+            _appliedFileName = ConfigSection.FileName.GetValue();
 
-            Logger.Trace(() => $"Now using {(appliedTimestamped ? "timestamped" : "static")} naming, " +
+            Logger.Trace(() => $"Now using {(_appliedTimestamped ? "timestamped" : "static")} naming, " +
                 $"with {Notes.Document.Notes.Count} note(s) in memory; the next save writes them.");
 
             if (Notes.Document.Notes.Count > 0)
@@ -297,13 +297,10 @@ namespace ContactNotes
         /// </summary>
         private static void RestoreNamingToggles()
         {
-            var hasTimestamped = ConfigSection.TimestampedFiles.GetValue();
-            var wantedTimestamped = appliedTimestamped;
-
-            if (hasTimestamped != wantedTimestamped)
-                ConfigSection.TimestampedFiles.SetValue(wantedTimestamped, "Revert");
-            if (ConfigSection.FileName.GetValue() != appliedFileName)
-                ConfigSection.FileName.SetValue(appliedFileName, "Revert");
+            if (ConfigSection.TimestampedFiles.GetValue() != _appliedTimestamped)
+                ConfigSection.TimestampedFiles.SetValue(_appliedTimestamped, "Revert");
+            if (ConfigSection.FileName.GetValue() != _appliedFileName)
+                ConfigSection.FileName.SetValue(_appliedFileName, "Revert");
         }
 
         /// <summary>
@@ -511,7 +508,7 @@ namespace ContactNotes
             if (!_uiReady || _notesField is null || Notes.Status != NotesStatus.Ready)
                 return;
 
-            ToggledNoContact(_focusedContactId is null);
+            ToggleNoContact(_focusedContactId is null);
 
             if (_focusedContactId is null)
             {
@@ -612,7 +609,7 @@ namespace ContactNotes
         /// <summary>
         /// A newly selected contact shows the editor, while no contact at all shows the hint instead.
         /// </summary>
-        private static void ToggledNoContact(bool noContact)
+        private static void ToggleNoContact(bool noContact)
         {
             if (_notesSlot is not null)
                 _notesSlot.ActiveSelf = !noContact;
