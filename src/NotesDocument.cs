@@ -89,6 +89,8 @@ namespace ContactNotes
 				throw new NotesDocumentException($"The notes document is version {doc.Version}, but only up to {CurrentVersion} is understood.");
 
 			doc.Notes ??= [];
+			if (doc.Notes.Any(note => note.Value is null))
+				throw new NotesDocumentException("The notes document has a note that isn't a string.");
 			summary = new($"version {doc.Version}", doc.Notes.Count, doc.Notes.Count(note => note.Value.Length == 0));
 
 			return doc;
