@@ -105,10 +105,11 @@ namespace ContactNotes
 			Status = NotesStatus.None;
 
 			try {
-				_storedFileNames.Clear();
+				lock (_lock) _storedFileNames.Clear();
 				var entries = await folder.ListAsync(cancellationToken).ConfigureAwait(false);
-				foreach (var entry in entries.Where(entry => entry.Kind == StorageEntryKind.File))
-					_storedFileNames.Add(entry.Name);
+				lock (_lock)
+					foreach (var entry in entries.Where(entry => entry.Kind == StorageEntryKind.File))
+						_storedFileNames.Add(entry.Name);
 
 				TraceEntries("Loaded", location, entries);
 
@@ -151,7 +152,8 @@ namespace ContactNotes
 				LoadDescription = $"{fileDescription} in {location}";
 				// What's already stored, as it'd be written: a save with the same notes is then skipped
 				// rather than rewriting a document to add a timestamp, and any edit changes the comparison.
-				_storedContent = new NotesDocument { Notes = Document.Notes }.Serialize();
+				// Notes that no document under this naming holds aren't stored yet, so the next save writes them.
+				_storedContent = documents.Count == 0 && Document.Notes.Count > 0 ? null : new NotesDocument { Notes = Document.Notes }.Serialize();
 				_logger.Trace(() => $"Using {Document.Notes.Count} note(s) from {LoadDescription}; {_storedFileNames.Count} file(s) known in the folder.");
 
 				Status = NotesStatus.Ready;
@@ -242,7 +244,7 @@ namespace ContactNotes
 					}
 					else {
 						await _folder.CreateFileAsync(save.FileName, save.Content, cancellationToken).ConfigureAwait(false);
-						_storedFileNames.Add(save.FileName);
+						lock (_lock) _storedFileNames.Add(save.FileName);
 					}
 
 					int left;
@@ -562,6 +564,7 @@ namespace ContactNotes
 				_logger.Error(() => $"Couldn't list {location} before writing the notes: {ex.Message}");
 				throw;
 			}
+			lock (_lock) _pending.Clear();
 			if (!await LoadAsync(folder, naming, location, cancellationToken).ConfigureAwait(false))
 				return false;
 			Document = new NotesDocument { Notes = notes };
