@@ -35,7 +35,10 @@ namespace UriStorage
 					request.Headers.Add("Depth", "1");
 				var response = await client().SendAsync(request, cancellationToken).ConfigureAwait(false);
 				if (!response.IsSuccessStatusCode && !allowed.Contains(response.StatusCode))
+				{
+					response.Dispose();
 					throw new HttpRequestException($"{method} {uri} failed: {(int)response.StatusCode} {response.ReasonPhrase}", null, response.StatusCode);
+				}
 				return response;
 			}
 
